@@ -334,11 +334,13 @@ namespace BravaLor.Datasources.Pipedrive.RUS2015
         private UriBuilder httpsUriBuilder(string Url)
         {
             // The configured URL's scheme is replaced so requests always use https, even if http
-            // was given.
+            // was given; the given scheme's default port becomes the https default.
+            var uri = new UriBuilder(Url).Uri;
             return new UriBuilder(Url)
             {
                 // Force https
-                Scheme = "https"
+                Scheme = "https",
+                Port = uri.IsDefaultPort ? -1 : uri.Port
             };
         }
         private HttpWebRequest jsonWebRequest(Uri Uri)

@@ -35,11 +35,13 @@ namespace BravaLor.Datasources.Pipedrive.RUS2015
         public override void InitializeEndpoint(object Endpoint)
         {
             endpoint = Endpoint as PipedriveEndpoint;
+            customFields = null;
 
            if (endpoint.ApiFieldSelector == null)
             {
                 // Only when no selector was set up front; this is also the only place customFields
-                // gets filled, so a preset selector means no custom phone fields are added.
+                // gets filled, so a preset selector or a failed field lookup means no custom phone
+                // fields are added.
                 endpoint.ApiFieldSelector = autoSelectFieldsForEndpoint(endpoint, api.GetEndpointFields(endpoint));
             }
             api.SetEndpoint(endpoint);

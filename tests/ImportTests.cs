@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using BravaLor.Datasources.Pipedrive.RUS2015;
 using Microsoft.AspNetCore.Builder;
 using Newtonsoft.Json.Linq;
@@ -66,6 +68,34 @@ public class ImportTests
 
             var expected = Enumerable.Range(1, 500).Concat(Enumerable.Range(1, 1001)).Select(id => id.ToString());
             Assert.Equal(expected, identifiers);
+        }
+    }
+
+    [Fact]
+    public void ImportFromAnHttpUrlGoesToTheHttpsPort()
+    {
+        // A proxy on a free port takes the first request's CONNECT line, which names the port.
+        var proxy = new TcpListener(IPAddress.Loopback, 0);
+        proxy.Start();
+        var connect = Task.Run(() =>
+        {
+            using (var client = proxy.AcceptTcpClient())
+            {
+                proxy.Stop();
+                return new StreamReader(client.GetStream()).ReadLine();
+            }
+        });
+        var previousProxy = WebRequest.DefaultWebProxy;
+        WebRequest.DefaultWebProxy = new WebProxy(String.Format("http://127.0.0.1:{0}", ((IPEndPoint)proxy.LocalEndpoint).Port));
+        try
+        {
+            Assert.Throws<InvalidOperationException>(() => import("http://company.example/", "t", 100));
+            proxy.Stop();
+            Assert.Equal("CONNECT company.example:443 HTTP/1.1", connect.Result);
+        }
+        finally
+        {
+            WebRequest.DefaultWebProxy = previousProxy;
         }
     }
 
