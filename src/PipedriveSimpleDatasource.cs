@@ -80,9 +80,9 @@ namespace BravaLor.Datasources.Pipedrive.RUS2015
                         {
                             // Filled by the connector as display name to raw value; Value<string>
                             // throws if the value is not a simple value such as a string.
-                            foreach (var cus in (JObject)custom)
+                            foreach (var customPhone in (JObject)custom)
                             {
-                                var record = new PipedriveOrganizationCustomPhoneRecord(organization, cus.Key, cus.Value.Value<string>(), settings.Url);
+                                var record = new PipedriveOrganizationCustomPhoneRecord(organization, customPhone.Key, customPhone.Value.Value<string>(), settings.Url);
                                 if (isValid(record)) { records.Add(record); }
                             }
                         }
@@ -107,9 +107,9 @@ namespace BravaLor.Datasources.Pipedrive.RUS2015
                         var custom = person["bravalor-custom"];
                         if (custom != null)
                         {
-                            foreach (var cus in (JObject)custom)
+                            foreach (var customPhone in (JObject)custom)
                             {
-                                var record = new PipedrivePersonCustomPhoneRecord(person, cus.Key, cus.Value.Value<string>(), settings.Url);
+                                var record = new PipedrivePersonCustomPhoneRecord(person, customPhone.Key, customPhone.Value.Value<string>(), settings.Url);
                                 if (isValid(record)) { records.Add(record); }
                             }
                         }
